@@ -286,7 +286,7 @@ CREATE TABLE IF NOT EXISTS settings(key TEXT PRIMARY KEY, value TEXT NOT NULL);
         using var c = Open();
         using var cmd = Cmd(c,
             "SELECT COUNT(*) FROM blocks WHERE " + Active + " AND (source=$geo OR (source=$local AND protocol IS NOT NULL))",
-            ("$now", Ticks(nowUtc)), ("$geo", (int)BlockSource.GeoBlock), ("$local", (int)BlockSource.LocalFailures));
+            ("$now", Ticks(nowUtc)), ("$geo", (int)BlockSource.GeoIP), ("$local", (int)BlockSource.Local));
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
 

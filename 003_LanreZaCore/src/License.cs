@@ -4,8 +4,6 @@ namespace LanreZa.Core;
 public sealed record LicensePayload(
     int V, string Key, string Machine, string Plan, DateTime? ExpiresAt, DateTime IssuedAt, DateTime ValidUntil);
 
-public enum LicenseKind { Licensed, Trial, TrialExpired }
-
 public sealed record LicenseState(LicenseKind Kind, int? TrialDaysLeft = null, LicensePayload? Payload = null)
 {
     /// <summary>Blocking stays on during a trial and an unexpired license; protection stops when the trial expires.</summary>

@@ -16,8 +16,8 @@ public static class LicenseEvaluator
             var p = LicenseCertificate.Verify(cert, publicKeyPem);
             return p is null || !string.Equals(p.Machine, machine, StringComparison.Ordinal)
                 ? new LicenseState(LicenseKind.Invalid)
-                : p.ExpiresAt is { } exp && exp <= nowUtc ? new LicenseState(LicenseKind.Expired, Payload: p)
-                : p.ValidUntil <= nowUtc ? new LicenseState(LicenseKind.Lapsed, Payload: p)
+                : p.ExpiresAt is { } exp && exp <= nowUtc ? new LicenseState(LicenseKind.LicenseExpired, Payload: p)
+                : p.ValidUntil <= nowUtc ? new LicenseState(LicenseKind.OfflineTooLong, Payload: p)
                 : new LicenseState(LicenseKind.Licensed, Payload: p);
         }
         // Days left round up: 29.2 days remaining shows as 30, and exactly zero remaining is

@@ -98,6 +98,12 @@ public static class ErrorCodes
 /// </summary>
 public sealed class GuardException : System.ArgumentException
 {
+    public GuardException(string code, params string[] args) : base(ErrorCodes.Format(code, args))
+    {
+        Code = code;
+        Args = args;
+    }
+
     /// <summary>
     /// Carried to the client with the message so the UI can look up localized text by this key.
     /// </summary>
