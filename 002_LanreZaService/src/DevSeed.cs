@@ -26,14 +26,14 @@ public static class DevSeed
             // Every third block is RDP, so that protocol is always present.
             var proto = i % 3 == 0 ? Protocol.Rdp : protocols[rng.Next(protocols.Length)];
             var country = countries[rng.Next(countries.Length)];
-            store.AddBlock(new BlockEntry(ip, BlockSource.Detection, proto, at, at.AddHours(24), country), now);
+            store.AddBlock(new BlockEntry(ip, BlockSource.Local, proto, at, at.AddHours(24), country), now);
             for (int j = 0; j < 5; j++)
                 store.AddAttempt(new FailureEvent(IPAddress.Parse(ip), proto, at.AddSeconds(-10 * j), users[(i + j) % users.Length]));
         }
         for (int i = 0; i < 12; i++)
-            store.AddBlock(new BlockEntry($"198.51.{100 + i % 2}.{10 + i}", BlockSource.Password,
+            store.AddBlock(new BlockEntry($"198.51.{100 + i % 2}.{10 + i}", BlockSource.Local,
                 protocols[(i * 5) % protocols.Length], now.AddMinutes(-7 * i), null, countries[i % 4]), now);
-        store.ReplaceSource(BlockSource.Feed, Enumerable.Range(0, 25).Select(i => new BlockEntry(
-            $"203.0.113.{i * 8}/29", BlockSource.Feed, null, now.AddHours(-1), null, null)));
+        store.ReplaceSource(BlockSource.Cloud, Enumerable.Range(0, 25).Select(i => new BlockEntry(
+            $"203.0.113.{i * 8}/29", BlockSource.Cloud, null, now.AddHours(-1), null, null)));
     }
 }

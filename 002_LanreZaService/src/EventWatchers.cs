@@ -183,7 +183,7 @@ public sealed class EventWatchers(ILogger<EventWatchers> log) : IDisposable
         new(Protocol.MsVpn, "System", 20271,
             r => { var p = Props(r); return p is { Count: >= 3 } ? FailureParser.ParseMsVpn(p, Time(r)) : FailureParser.ParseMsVpn(Message(r), Time(r)); },
             checkProvider: true),
-        new(Protocol.MySql, "Application", "*", r => FailureParser.ParseMySql(Message(r), Time(r)), checkProvider: true),
-        new(Protocol.AspNet, "Application", 1315, r => { var p = Props(r); return p is { Count: >= 20 } ? FailureParser.ParseAspNet(p, Time(r)) : FailureParser.ParseAspNet(Message(r), Time(r)); }, checkProvider: true),
+        new(Protocol.MySql, "Application", "*", r => FailureParser.ParseMySql(Message(r), Time(r)), CheckProvider: true),
+        new(Protocol.AspNetWebForms, "Application", 1315, r => { var p = Props(r); return p is { Count: >= 20 } ? FailureParser.ParseAspNet(p, Time(r)) : FailureParser.ParseAspNet(Message(r), Time(r)); }, checkProvider: true),
     ];
 }

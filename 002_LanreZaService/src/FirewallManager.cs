@@ -170,5 +170,5 @@ public sealed class FirewallManager
         }
     }
 
-    private static object NewCom(string progId) => Activator.CreateInstance(Type.GetTypeFromProgID(progId, throwOnError: true))!;
+    private static dynamic NewCom(string progId) => Activator.CreateInstance(Type.GetTypeFromProgID(progId, throwOnError: true))!;
 }

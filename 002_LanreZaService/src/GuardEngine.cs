@@ -218,7 +218,7 @@ public sealed class GuardEngine : BackgroundService
         // the attempt limit. An unknown country (null) falls through to counting.
         if (settings.GeoIpEnabled && country is not null && !settings.AllowedCountries.Contains(country, StringComparer.OrdinalIgnoreCase))
         {
-            Block(new BlockEntry(target, BlockSource.GeoIp, ev.Protocol, now,
+            Block(new BlockEntry(target, BlockSource.GeoIP, ev.Protocol, now,
                 UnblockUtc: null, Country: country));
             return;
         }
@@ -231,7 +231,7 @@ public sealed class GuardEngine : BackgroundService
         // BlockHours of zero or less means the block is permanent, and the log reports it as
         // "forever".
         DateTime? unblock = p.BlockHours <= 0 ? null : now.AddHours(p.BlockHours);
-        Block(new BlockEntry(target, BlockSource.Automatic, ev.Protocol, now, unblock, country));
+        Block(new BlockEntry(target, BlockSource.Local, ev.Protocol, now, unblock, country));
     }
 
     private void Block(BlockEntry entry)
@@ -330,7 +330,7 @@ public sealed class GuardEngine : BackgroundService
                 var soon = _store.GetActiveBlocks(now.AddMinutes(-1)).Where(b => b.UnblockUtc <= now).ToList();
                 if (_store.RemoveExpired(now) > 0)
                 {
-                    RequestSync(BlockSource.Automatic);
+                    RequestSync(BlockSource.Local);
                     foreach (var b in soon)
                         Notify?.Invoke("Unblocked", b.Ip);
                 }
@@ -411,9 +411,9 @@ public sealed class GuardEngine : BackgroundService
         var now = DateTime.UtcNow;
         DateTime? unblock = dto.Hours <= 0 ? null : now.AddHours(dto.Hours);
         var country = IpUtil.TryNormalize(range.Network.ToString(), out var a) ? _geo.Lookup(a) : null;
-        // A manual block is stored under the Automatic source with no protocol. It therefore
+        // A manual block is stored under the Local source with no protocol. It therefore
         // bypasses the automatic block cap.
-        Block(new BlockEntry(range.ToString(), BlockSource.Automatic, Protocol: null, now, unblock, country));
+        Block(new BlockEntry(range.ToString(), BlockSource.Local, Protocol: null, now, unblock, country));
     }
 
     public void SetProtection(bool enabled)
@@ -434,7 +434,7 @@ public sealed class GuardEngine : BackgroundService
 
         var removedGeo = old.GeoIpEnabled && !incoming.GeoIpEnabled;
         var removedCloud = old.CloudEnabled && !incoming.CloudEnabled;
-        if (removedGeo) _store.RemoveSource(BlockSource.GeoIp);
+        if (removedGeo) _store.RemoveSource(BlockSource.GeoIP);
         if (removedCloud) _store.RemoveSource(BlockSource.Cloud);
         if (!old.GeoIpEnabled && incoming.GeoIpEnabled)
             _geo.Trigger(); // make sure the database arrives first

@@ -191,7 +191,7 @@ public sealed class LicenseService : BackgroundService
             using var res = await _http.PostAsJsonAsync($"{ApiBase}/api/license/{action}", body,
                                                         JsonOpts.Options, cts.Token);
             var env = await res.Content.ReadFromJsonAsync<LicenseApiResponse>(JsonOpts.Options, cts.Token)
-                      ?? new LicenseApiResponse(false, null);
+                      ?? new LicenseApiResponse(false, null, null, null);
             // The envelope is mapped and then checked against this machine's id before it can
             // change state.
             return LicenseResponse.Accept(LicenseResponse.Map(env), _machine);
