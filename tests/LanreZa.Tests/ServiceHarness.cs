@@ -49,9 +49,11 @@ public sealed class ServiceHarness : IAsyncDisposable
         return this;
     }
 
+    /// <summary>Saves changed settings as a SaveSettings request does: a new copy of the current ones.</summary>
     public void Protect(Action<GuardSettings>? change = null)
     {
-        var s = Engine.Settings;
+        var s = System.Text.Json.JsonSerializer.Deserialize<GuardSettings>(
+            System.Text.Json.JsonSerializer.Serialize(Engine.Settings, JsonOpts.Options), JsonOpts.Options)!;
         s.ProtectionEnabled = true;
         change?.Invoke(s);
         Engine.SaveSettings(s);
