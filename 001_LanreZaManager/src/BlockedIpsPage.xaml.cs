@@ -18,7 +18,7 @@ public partial class BlockedIpsPage : UserControl, IPage
     private readonly ObservableCollection<BlockRow> _rows = [];
     private readonly List<SourceOption> _options;
     private readonly DispatcherTimer _searchDebounce = new() { Interval = TimeSpan.FromMilliseconds(400) };
-    private BlockSource? _source = BlockSource.Auth;
+    private BlockSource? _source = BlockSource.Local;
     private int _total;
     private bool _loading;
     private int _loadVersion;    // bumped by Reload too, so a stale response can tell it was invalidated
@@ -32,9 +32,9 @@ public partial class BlockedIpsPage : UserControl, IPage
 
         _options =
         [
-            new(BlockSource.Auth),
-            new(BlockSource.Httpd),
-            new(BlockSource.Ssh),
+            new(BlockSource.Local),
+            new(BlockSource.Cloud),
+            new(BlockSource.GeoIP),
             new(null)
         ];
         SourceBox.ItemsSource = _options;

@@ -21,11 +21,11 @@ public sealed record BlockRow(
 {
     public static BlockRow From(BlockEntry e)
     {
-        // Any source other than Cloud or GeoIp, including Local, uses the red tone.
+        // Any source other than Cloud or GeoIP, including Local, uses the red tone.
         var tone = e.Source switch
         {
             BlockSource.Cloud => "Accent",
-            BlockSource.GeoIp => "Green",
+            BlockSource.GeoIP => "Green",
             _ => "Red"
         };
         return new(
@@ -62,7 +62,7 @@ public sealed class SourceOption : INotifyPropertyChanged
             null => "tab.all",
             BlockSource.Local => "tab.local",
             BlockSource.Cloud => "tab.cloud",
-            BlockSource.GeoIp => "tab.geoip",
+            BlockSource.GeoIP => "tab.geoip",
             _ => "tab.all"
         };
 

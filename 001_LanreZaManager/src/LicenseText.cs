@@ -20,7 +20,7 @@ public static class LicenseText
     /// </summary>
     public static View Describe(LicenseDto l)
     {
-        // Trial, TrialExpired, Expired, ServerUnreachable and any unlisted kind all use this null
+        // Trial, TrialExpired, LicenseExpired, OfflineTooLong and any unlisted kind all use this null
         // check for HasKey.
         var has = l.Key is not null;
         switch (l.Kind)
@@ -44,12 +44,12 @@ public static class LicenseText
             case LicenseKind.TrialExpired:
                 return new View(Loc.T("license.trialExpired"), Loc.T("license.stopped.detail"),
                     "Red", false, has, false);
-            // Expired is the only stopped kind that offers renewal; TrialExpired, offline and
+            // LicenseExpired is the only stopped kind that offers renewal; TrialExpired, offline and
             // invalid do not.
-            case LicenseKind.Expired:
+            case LicenseKind.LicenseExpired:
                 return new View(Loc.T("license.expired"), Loc.T("license.stopped.detail"),
                     "Red", false, has, true);
-            case LicenseKind.ServerUnreachable:
+            case LicenseKind.OfflineTooLong:
                 return new View(Loc.T("license.offline"), Loc.T("license.offline.detail"),
                     "Red", false, has, false);
             // Any unlisted kind is shown as invalid, with blocking off.
