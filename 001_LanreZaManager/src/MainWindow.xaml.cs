@@ -130,7 +130,8 @@ public partial class MainWindow : Window
         if (RequireConnection()) new ManualBlockWindow(this, ip).ShowDialog();
     }
 
-    /// <summary>Sends one request per address; the failures are shown together.</summary>
+    /// <summary>Sends one request per address; the failures are shown together. What changed comes back
+    /// as pushed events, which reload the page.</summary>
     public async Task CallForEach(string type, IEnumerable<string> ips)
     {
         if (!RequireConnection()) return;
@@ -141,8 +142,6 @@ public partial class MainWindow : Window
             catch (PipeCallException ex) { errors.Add($"{ip}: {ex.Message}"); }
         }
         if (errors.Count > 0) ShowError(string.Join(Environment.NewLine, errors));
-        await RefreshStatus();
-        await Shown.Reload();
     }
 
     public bool RequireConnection()
