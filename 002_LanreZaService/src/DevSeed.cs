@@ -31,7 +31,7 @@ public static class DevSeed
                 store.AddAttempt(new FailureEvent(IPAddress.Parse(ip), proto, at.AddSeconds(-10 * j), users[(i + j) % users.Length]));
         }
         for (int i = 0; i < 12; i++)
-            store.AddBlock(new BlockEntry($"198.51.{100 + i % 2}.{10 + i}", BlockSource.Local,
+            store.AddBlock(new BlockEntry($"198.51.{100 + i % 2}.{10 + i}", BlockSource.GeoIP,
                 protocols[(i * 5) % protocols.Length], now.AddMinutes(-7 * i), null, countries[i % 4]), now);
         store.ReplaceSource(BlockSource.Cloud, Enumerable.Range(0, 25).Select(i => new BlockEntry(
             $"203.0.113.{i * 8}/29", BlockSource.Cloud, null, now.AddHours(-1), null, null)));

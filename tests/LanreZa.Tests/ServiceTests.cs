@@ -68,7 +68,8 @@ public class ServiceJobTests
         await using var h = new ServiceHarness();
         DevSeed.Run(h.Store);
         var counts = h.Store.Counts(DateTime.UtcNow);
-        Assert.True(counts[BlockSource.Local] > 40);
+        Assert.True(counts[BlockSource.Local] > 30);
+        Assert.Equal(12, counts[BlockSource.GeoIP]);
         Assert.Equal(25, counts[BlockSource.Cloud]);
         Assert.Equal(200, h.Store.CountAttemptsSince(DateTime.UtcNow.AddDays(-2)));
     }
