@@ -8,12 +8,13 @@ using LanreZa.Core.Ipc;
 namespace LanreZa.Manager;
 
 /// <summary>
-/// The shell: connects to the service's pipe (and again whenever it comes back), hosts the two pages,
+/// The shell: connects to the service's pipe (and again whenever it comes back), hosts the pages,
 /// reloads the shown one on pushed events, and shows the licence banner and last licence error.
 /// Closing hides it to the tray.
 /// </summary>
 public partial class MainWindow : Window
 {
+    private readonly OverviewPage _overview;
     private readonly BlockedIpsPage _blocks;
     private readonly ActivityPage _activity;
     private readonly DispatcherTimer _reconnect = new() { Interval = TimeSpan.FromSeconds(5) };
@@ -26,8 +27,10 @@ public partial class MainWindow : Window
         Pipe = new PipeClient(pipeName);
         Pipe.EventReceived += m => Dispatcher.InvokeAsync(() => OnServiceEvent(m));
         Pipe.Disconnected += () => Dispatcher.InvokeAsync(OnDisconnected);
+        _overview = new OverviewPage(this);
         _blocks = new BlockedIpsPage(this);
         _activity = new ActivityPage(this);
+        OverviewTab.Content = _overview;
         BlocksTab.Content = _blocks;
         ActivityTab.Content = _activity;
         _reconnect.Tick += async (_, _) => await Connect();
@@ -49,7 +52,8 @@ public partial class MainWindow : Window
     public event Action? StatusUpdated;
     public event Action<PipeMessage>? ServiceEvent;
 
-    private IPage Shown => Tabs.SelectedItem == ActivityTab ? _activity : _blocks;
+    private IPage Shown => Tabs.SelectedItem == ActivityTab ? _activity
+        : Tabs.SelectedItem == BlocksTab ? _blocks : _overview;
 
     private async Task Connect()
     {
@@ -118,6 +122,13 @@ public partial class MainWindow : Window
     private async void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (e.Source == Tabs && IsLoaded) await Shown.Reload();
+    }
+
+    /// <summary>Opens the Blocked IPs tab filtered to one source; the tab change reloads the page.</summary>
+    public void ShowBlocks(BlockSource? source)
+    {
+        _blocks.SetFilter(source);
+        Tabs.SelectedItem = BlocksTab;
     }
 
     public void OpenDetail(string ip)
