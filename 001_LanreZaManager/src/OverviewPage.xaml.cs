@@ -21,11 +21,12 @@ public partial class OverviewPage : UserControl, IPage
         InitializeComponent();
         _shell = shell;
         _shell.StatusUpdated += Render;
+        Render();
     }
 
+    /// <summary>Fetches the newest blocks; the rest is redrawn on every StatusUpdated.</summary>
     public async Task Reload()
     {
-        Render();
         List<RecentBlock> rows = [];
         if (_shell.Pipe.Connected)
         {
@@ -33,8 +34,8 @@ public partial class OverviewPage : UserControl, IPage
             {
                 // The store returns the newest blocks first.
                 var page = await _shell.Pipe.Call<BlocksPage>(PipeTypes.GetBlocks, new BlocksQuery(null, null, 0, RecentCount));
-                rows = page?.Items.Select(e => new RecentBlock(e.Ip,
-                    $"{Loc.T("source." + e.Source)} · {Fmt.Protocol(e)}", Fmt.Date(e.BlockedUtc))).ToList() ?? [];
+                rows = page?.Items.Select(BlockRow.From)
+                    .Select(r => new RecentBlock(r.Ip, $"{r.Source} · {r.Protocol}", r.BlockDate)).ToList() ?? [];
             }
             catch (PipeCallException) { }
         }
