@@ -77,7 +77,7 @@ public sealed class CloudUpdater(GuardEngine engine, LicenseService license, Blo
                 }
                 ranges.AddRange(CloudList.Parse(text, engine.Whitelist, room));
             }
-            catch (Exception e) when (e is not OperationCanceledException)
+            catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 log.LogWarning("Cloud list {Url} failed: {Message}; keeping previous list",
                     url, e.Message);

@@ -58,8 +58,8 @@ public sealed class EventWatchers(ILogger<EventWatchers> log) : IDisposable
                 // Availability is set before enabling, so a subscription error raised during
                 // enabling can already remove it again.
                 if (!src.Supplement) _available.Add(src.Protocol);
-                watcher.Enabled = true;
                 _watchers.Add(watcher);
+                watcher.Enabled = true;
                 // For a supplement this logs only if the primary source for the same protocol was
                 // already started, because Sources lists primaries first.
                 if (_available.Contains(src.Protocol))
@@ -68,6 +68,7 @@ public sealed class EventWatchers(ILogger<EventWatchers> log) : IDisposable
             catch (Exception e)
             {
                 log.LogWarning("Cannot watch {Channel} for {Protocol}: {Message}", src.Channel, src.Protocol, e.Message);
+                if (!src.Supplement) _available.Remove(src.Protocol);
             }
         }
     }

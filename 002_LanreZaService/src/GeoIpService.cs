@@ -39,7 +39,7 @@ public sealed class GeoIpService(HttpClient http, BlockStore store,
                 if (store.LoadSettings().GeoIpEnabled)
                 {
                     try { await Download(ct); }
-                    catch (Exception e) when (e is not OperationCanceledException)
+                    catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
                     { log.LogWarning("GeoIP download failed: {Message}", e.Message); }
                 }
             }

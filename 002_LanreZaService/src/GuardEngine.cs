@@ -546,6 +546,7 @@ public sealed class GuardEngine : BackgroundService
             if (IpRange.TryParse(b.Ip, out var range) && whitelist.Overlaps(range))
             {
                 _store.RemoveBlock(b.Ip);
+                RequestSync(b.Source);
                 Notify?.Invoke("Unblocked", b.Ip);
             }
         }

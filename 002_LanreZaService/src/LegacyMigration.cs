@@ -66,8 +66,9 @@ public static class LegacyMigration
             if (Directory.Exists(legacyGeoip))
             {
                 Directory.CreateDirectory(geoipTo);
-                // Data already downloaded into the new location is never overwritten.
-                foreach (var f in Directory.EnumerateFiles(legacyGeoip))
+                // Only the files checked above are copied; data already downloaded into the new
+                // location is never overwritten.
+                foreach (var f in files.Where(f => Path.GetDirectoryName(f) == legacyGeoip))
                 {
                     var to = Path.Combine(geoipTo, Path.GetFileName(f));
                     if (!File.Exists(to)) File.Copy(f, to);

@@ -160,10 +160,10 @@ public sealed class LogFileWatchers
                     _log.LogInformation("Reading new log file {File}", file.FullName);
                 }
 
-                // A false result from the tail drops the file's state, so the next poll starts it
-                // again from position zero as a file not yet seen.
+                // A false result from the tail replaces the file's state with a fresh one, so the
+                // next poll reads it again from position zero.
                 if (!st.Tail.Read(line => Dispatch(feed, st, line, onFailure)))
-                    feed.Files.Remove(file.FullName);
+                    feed.Files[file.FullName] = new FileState(new LogTail(file.FullName, 0)) { Ready = true };
                 // Only a read that completed clears the flag, which lets the next IO failure on
                 // this file be logged again.
                 st.Failed = false;

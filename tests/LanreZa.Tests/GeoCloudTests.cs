@@ -23,12 +23,13 @@ public class GeoIpJobTests
         return ms.ToArray();
     }
 
-    private static async Task<(ServiceHarness, List<string>)> Downloading(byte[] gz)
+    private static async Task<(ServiceHarness, List<string>)> Downloading(byte[] gz, int timeouts = 0)
     {
         var urls = new List<string>();
         var h = new ServiceHarness(server: r =>
         {
             lock (urls) urls.Add(r.RequestUri!.ToString());
+            if (urls.Count <= timeouts) throw FakeServer.Timeout();
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(gz) };
         });
         var s = h.Store.LoadSettings();
@@ -40,11 +41,16 @@ public class GeoIpJobTests
     [Fact]
     public async Task MissingFileIsDownloadedUnpackedAndLoaded()
     {
-        var (h, urls) = await Downloading(GzCsv(100_000));
+        var (h, urls) = await Downloading(GzCsv(100_000), timeouts: 1);
         await using var _ = h;
         await h.Geo.StartAsync(default);
+        // the first try times out; the service lives on and tries again when triggered
+        Assert.True(await ServiceHarness.Until(() => { lock (urls) return urls.Count == 1; }));
+        await Task.Delay(300);
+        h.Geo.Trigger();
         Assert.True(await ServiceHarness.Until(() => h.Geo.Ranges == 100_000, 30));
-        Assert.Equal($"https://download.db-ip.com/free/dbip-country-lite-{DateTime.UtcNow:yyyy-MM}.csv.gz", urls.Single());
+        var url = $"https://download.db-ip.com/free/dbip-country-lite-{DateTime.UtcNow:yyyy-MM}.csv.gz";
+        Assert.Equal([url, url], urls);
         Assert.True(File.Exists(AppPaths.GeoIpCsv));
         Assert.False(File.Exists(AppPaths.GeoIpCsv + ".tmp"));
         Assert.Equal("CN", h.Geo.Lookup(IPAddress.Parse("1.0.5.9")));
@@ -109,6 +115,7 @@ public class CloudJobTests
         await using var h = new ServiceHarness(server: r =>
         {
             lock (asked) asked.Add(r.RequestUri!.Host);
+            if (r.RequestUri.Host == "slow.example") throw FakeServer.Timeout();
             return lists.TryGetValue(r.RequestUri.ToString(), out var text)
                 ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(text) }
                 : new HttpResponseMessage(HttpStatusCode.InternalServerError);
@@ -130,6 +137,14 @@ public class CloudJobTests
         Assert.True(await ServiceHarness.Until(() => { lock (asked) return asked.Contains("c.example"); }));
         await Task.Delay(300);
         Assert.Equal(expected, Cloud());
+
+        // a list whose server times out also leaves the set whole, and later refreshes still run
+        h.Protect(s => s.CloudUrls = ["https://slow.example/list"]);
+        Assert.True(await ServiceHarness.Until(() => { lock (asked) return asked.Contains("slow.example"); }));
+        await Task.Delay(300);
+        Assert.Equal(expected, Cloud());
+        h.Protect(s => s.CloudUrls = ["https://a.example/list"]);
+        Assert.True(await ServiceHarness.Until(() => Cloud().SequenceEqual(["203.0.113.1"])));
 
         h.Protect(s => s.CloudEnabled = false);
         Assert.Empty(Cloud());

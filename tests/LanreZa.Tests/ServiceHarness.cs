@@ -96,4 +96,8 @@ public sealed class FakeServer(Func<HttpRequestMessage, HttpResponseMessage> res
 {
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
         Task.FromResult(respond(request));
+
+    /// <summary>What HttpClient throws when its own Timeout elapses before the server answers.</summary>
+    public static Exception Timeout() => new TaskCanceledException(
+        "The request was canceled due to the configured HttpClient.Timeout of 120 seconds elapsing.", new TimeoutException());
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using LanreZa.Core;
+using LanreZa.Core.Ipc;
 using LanreZa.Service;
 
 namespace LanreZa.Tests;
@@ -38,7 +39,12 @@ public class ServiceJobTests
     [Fact]
     public async Task RdpEventsInTheEventLogAreCountedAndBlocked()
     {
-        await using var h = await new ServiceHarness().Start();
+        await using var h = new ServiceHarness();
+        // a channel that cannot be watched (here a file where its folder belongs) leaves its protocol unavailable
+        Directory.CreateDirectory(h.EventLog);
+        File.WriteAllText(Path.Combine(h.EventLog, "OpenSSH_Operational"), "");
+        await h.Start();
+        Assert.Equal(ProtocolState.Unavailable, h.Engine.GetStatus().Protocols[Protocol.OpenSsh]);
         h.Protect();
         h.Write4625("203.0.113.30", 0, logonType: "2");
         for (var i = 1; i < 5; i++) h.Write4625("203.0.113.30", i);
