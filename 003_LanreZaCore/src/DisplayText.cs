@@ -39,7 +39,7 @@ public static class DisplayText
             sb.Append(rune.ToString());
             // Length is counted in UTF-16 units, so the cut at 256 can split a surrogate pair
             // appended last; the ellipsis marks that text was dropped.
-            if (sb.Length >= MaxLength) return sb.ToString(0, MaxLength) + "…";
+            if (sb.Length > MaxLength) return sb.ToString(0, MaxLength) + "…";
         }
         return sb.ToString();
     }

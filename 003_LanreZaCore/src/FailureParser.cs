@@ -148,7 +148,7 @@ public static partial class FailureParser
     //   C 4 NO LOGIN failed. (LOGINDELAY: 14s)
     //   7ba5 NO Authentication failed. invalid username or password. (LOGINDELAY: 14s)
     //   A A NO [AUTHENTICATIONFAILED] authentication failed. (LOGINDELAY: 14s)
-    [GeneratedRegex(@"^\S+ NO ", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^\S+(?: \S+)* NO ", RegexOptions.IgnoreCase)]
     private static partial Regex ImapNo();
 
     public static FailureEvent? ParseHMail(Protocol protocol, string line, DateTime timeUtc)

@@ -40,7 +40,7 @@ public static partial class IpUtil
         return true;
     }
 
-    // Dotted decimal with exactly four fields of one to three digits.
-    [GeneratedRegex(@"^\d{1,3}(\.\d{1,3}){3}$")]
+    // Dotted decimal with exactly four fields of one to three digits, none with a leading zero.
+    [GeneratedRegex(@"^(0|[1-9]\d{0,2})(\.(0|[1-9]\d{0,2})){3}$")]
     private static partial Regex V4Literal();
 }

@@ -12,7 +12,7 @@ public class IpUtilTests
         Assert.Equal("1.2.3.4", mapped.ToString());
         Assert.True(IpUtil.TryNormalize("fe80::1%3", out var scoped));
         Assert.Equal("fe80::1", scoped.ToString());
-        foreach (var bad in new[] { "10", "0x7f.0.0.1", "1.2.3", "0.0.0.0", "::", "", "1.2.3.256", "host" })
+        foreach (var bad in new[] { "10", "0x7f.0.0.1", "1.2.3", "0.0.0.0", "::", "", "1.2.3.256", "host", "010.001.002.003" })
             Assert.False(IpUtil.TryNormalize(bad, out _), bad);
     }
 }

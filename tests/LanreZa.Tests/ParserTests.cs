@@ -96,6 +96,7 @@ public class FailureParserTests
         Assert.Null(FailureParser.ParseLogLine(Protocol.Imap, smtp, null, T));
         const string imap = "\"IMAPD\"\t1\t2\t\"x\"\t\"203.0.113.6\"\t\"SENT: A1 NO Authentication failed. invalid username or password. (LOGINDELAY: 14s)\"";
         Assert.NotNull(FailureParser.ParseHMail(Protocol.Imap, imap, T));
+        Assert.NotNull(FailureParser.ParseHMail(Protocol.Imap, imap.Replace("A1 NO", "A A NO"), T));
         const string pop = "\"POP3D\"\t1\t2\t\"x\"\t\"203.0.113.7\"\t\"SENT: -ERR Invalid user name or password.\"";
         Assert.NotNull(FailureParser.ParseHMail(Protocol.Pop3, pop, T));
         Assert.Null(FailureParser.ParseHMail(Protocol.Pop3, pop.Replace("-ERR Invalid user name or password.", "+OK"), T));
