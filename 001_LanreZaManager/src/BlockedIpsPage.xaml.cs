@@ -23,6 +23,7 @@ public partial class BlockedIpsPage : UserControl, IPage
     private bool _loading;
     private int _loadVersion;    // bumped by Reload too, so a stale response can tell it was invalidated
     private bool _ready;
+    private string? _error;      // why the last page could not be fetched, shown in place of the empty text
 
     public BlockedIpsPage(MainWindow shell)
     {
@@ -94,6 +95,7 @@ public partial class BlockedIpsPage : UserControl, IPage
         // first page start at once.
         _loading = false;
         _total = 0;
+        _error = null;
         _rows.Clear();
         await LoadMore();
     }
@@ -122,7 +124,7 @@ public partial class BlockedIpsPage : UserControl, IPage
             _total = page.Total;
             foreach (var e in page.Items) _rows.Add(BlockRow.From(e));
         }
-        catch (PipeCallException) { }
+        catch (PipeCallException ex) { if (version == _loadVersion) _error = ex.Message; }
         finally
         {
             // Only the current load may clear the flag; a stale one finishing late must not unlock
@@ -137,7 +139,7 @@ public partial class BlockedIpsPage : UserControl, IPage
         bool connected = _shell.Pipe.Connected;
         EmptyState.Visibility = _rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyText.Text = connected
-            ? (Search is { } s ? Loc.F("blocks.emptySearch", s) : Loc.T("blocks.empty"))
+            ? _error ?? (Search is { } s ? Loc.F("blocks.emptySearch", s) : Loc.T("blocks.empty"))
             : Loc.T("blocks.offline");
         ShowingText.Text = connected ? Loc.F("blocks.showing", _rows.Count, _total) : "";
         UpdateButtons();
