@@ -8,7 +8,7 @@ public enum ProtocolState { Active, Disabled, Unavailable }
 /// <summary>Состояние обновления.</summary>
 public enum UpdateState { Unknown, UpToDate, Available, Downloading, Installing, Failed }
 
-/// <summary>Имена pipe (FR-036).</summary>
+/// <summary>Имена pipe.</summary>
 public static class PipeNames
 {
     /// <summary>
@@ -19,7 +19,7 @@ public static class PipeNames
     public const string DevPipe = "LanreZa.Pipe.Dev";
 }
 
-/// <summary>Все типы сообщений IPC (FR-036). Полезная нагрузка — DTO из LanreZa.Core.Ipc.</summary>
+/// <summary>Все типы сообщений IPC. Полезная нагрузка — DTO из LanreZa.Core.Ipc.</summary>
 public static class PipeTypes
 {
     /// <summary>
@@ -61,11 +61,11 @@ public sealed class PipeMessage
     public bool Ok { get; set; } = true;
     /// <summary>Текст ошибки; null — ошибки нет.</summary>
     public string? Error { get; set; }
-    /// <summary>Стабильный код ошибки IPC; клиент локализует (FR-047).</summary>
+    /// <summary>Стабильный код ошибки IPC; клиент локализует.</summary>
     public string? ErrorCode { get; set; }
     /// <summary>Плейсхолдеры кода ошибки.</summary>
     public string[]? ErrorArgs { get; set; }
-    /// <summary>true — push-событие без запроса (FR-036).</summary>
+    /// <summary>true — push-событие без запроса.</summary>
     public bool IsEvent { get; set; }
     /// <summary>Тело: запрос / ответ / событие. Трактуется по Id и Type.</summary>
     public JsonElement? Body { get; set; }
