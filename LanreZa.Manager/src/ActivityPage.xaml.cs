@@ -51,7 +51,7 @@ public partial class ActivityPage : UserControl, IPage
             try
             {
                 // A null reply is treated as an empty list, so Render never sees a null _items.
-                _items = await _shell.Pipe.Call<List<RecentAttemptDto>>("GetRecentAttempts", Take) ?? new();
+                _items = await _shell.Pipe.Call<List<RecentAttemptDto>>(PipeTypes.GetRecentAttempts, Take) ?? new();
             }
             catch (PipeCallException)
             {

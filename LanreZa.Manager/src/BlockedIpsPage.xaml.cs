@@ -117,7 +117,7 @@ public partial class BlockedIpsPage : UserControl, IPage
         int version = _loadVersion;
         try
         {
-            var page = await _shell.Pipe.Call<BlocksPage>("GetBlocks",
+            var page = await _shell.Pipe.Call<BlocksPage>(PipeTypes.GetBlocks,
                 new BlocksQuery(_source, Search, _rows.Count, PageSize));
             // Filter changed while it was in flight - this response is stale.
             if (page is null || version != _loadVersion) return;
@@ -219,11 +219,11 @@ public partial class BlockedIpsPage : UserControl, IPage
         // A single address is unblocked without asking; two or more need confirmation.
         if (ips.Count > 1 && !Dialogs.Confirm(Window.GetWindow(this), Loc.F("blocks.confirmUnblock", ips.Count)))
             return;
-        await _shell.CallForEach("Unblock", ips);
+        await _shell.CallForEach(PipeTypes.Unblock, ips);
     }
 
     private async void Whitelist_Click(object sender, RoutedEventArgs e)
-        => await _shell.CallForEach("AddWhitelist", SelectedIps);
+        => await _shell.CallForEach(PipeTypes.AddWhitelist, SelectedIps);
 
     private void MenuCopy_Click(object sender, RoutedEventArgs e)
     {
@@ -257,7 +257,7 @@ public partial class BlockedIpsPage : UserControl, IPage
         {
             while (true)
             {
-                var page = await _shell.Pipe.Call<BlocksPage>("GetBlocks",
+                var page = await _shell.Pipe.Call<BlocksPage>(PipeTypes.GetBlocks,
                     new BlocksQuery(_source, search, all.Count, 5000));
                 // An empty page ends the loop even when Total claims more, so a shrinking result
                 // set cannot loop forever.

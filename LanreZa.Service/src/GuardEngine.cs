@@ -98,10 +98,10 @@ public sealed class GuardEngine : BackgroundService
         foreach (var source in Enum.GetValues<BlockSource>())
             SyncNow(source);
 
-        _license.Changed += () => Notify?.Invoke("StatusChanged", null);
+        _license.Changed += () => Notify?.Invoke(PipeTypes.StatusChanged, null);
         _watchers.Start(e => _events.Queue.Writer.TryWrite(e));
 
-        _files.AvailabilityChanged += () => Notify?.Invoke("StatusChanged", null);
+        _files.AvailabilityChanged += () => Notify?.Invoke(PipeTypes.StatusChanged, null);
 
         await Task.WhenAll(
             ProcessLoop(ct),
@@ -258,7 +258,7 @@ public sealed class GuardEngine : BackgroundService
         _log.LogWarning("Blocked {Ip} ({Protocol}, {Source}) until {Until}",
             entry.Ip, entry.Protocol, entry.Source, entry.UnblockUtc?.ToString("u") ?? "forever");
         RequestSync(entry.Source);
-        Notify?.Invoke("Blocked", entry);
+        Notify?.Invoke(PipeTypes.Blocked, entry);
     }
 
     /// <summary>
@@ -332,7 +332,7 @@ public sealed class GuardEngine : BackgroundService
                 {
                     RequestSync(BlockSource.Local);
                     foreach (var b in soon)
-                        Notify?.Invoke("Unblocked", b.Ip);
+                        Notify?.Invoke(PipeTypes.Unblocked, b.Ip);
                 }
 
                 _tracker.Prune(now, TimeSpan.FromDays(1));
@@ -398,15 +398,15 @@ public sealed class GuardEngine : BackgroundService
         _log.LogInformation("Manually unblocked {Ip}", ip);
         // A manual unblock can remove a block from any source, so every source is resynced.
         RequestSync(Enum.GetValues<BlockSource>());
-        Notify?.Invoke("Unblocked", ip);
+        Notify?.Invoke(PipeTypes.Unblocked, ip);
     }
 
     public void BlockManual(ManualBlockDto dto)
     {
         if (!IpRange.TryParse(dto.Ip, out var range))
-            throw new GuardException("InvalidIp", dto.Ip);
+            throw new GuardException(ErrorCodes.InvalidIp, dto.Ip);
         if (Whitelist.Overlaps(range))
-            throw new GuardException("WhitelistedRange", range.ToString());
+            throw new GuardException(ErrorCodes.WhitelistedRange, range.ToString());
 
         var now = DateTime.UtcNow;
         DateTime? unblock = dto.Hours <= 0 ? null : now.AddHours(dto.Hours);
@@ -423,7 +423,7 @@ public sealed class GuardEngine : BackgroundService
         _store.SaveSettings(s);
         _firewall.SetEnabled(enabled);
         _log.LogInformation("Protection {State}", enabled ? "enabled" : "disabled");
-        Notify?.Invoke("StatusChanged", null);
+        Notify?.Invoke(PipeTypes.StatusChanged, null);
     }
 
     public void SaveSettings(GuardSettings incoming)
@@ -449,13 +449,13 @@ public sealed class GuardEngine : BackgroundService
         // URL list changed.
         if (incoming.CloudEnabled && (!old.CloudEnabled || !old.CloudUrls.SequenceEqual(incoming.CloudUrls)))
             CloudSettingsChanged?.Invoke();
-        Notify?.Invoke("StatusChanged", null);
+        Notify?.Invoke(PipeTypes.StatusChanged, null);
     }
 
     public void AddWhitelist(string entry)
     {
         if (!IpRange.TryParse(entry, out var range))
-            throw new GuardException("InvalidIp", entry);
+            throw new GuardException(ErrorCodes.InvalidIp, entry);
         var s = Settings;
         if (!s.Whitelist.Contains(range.ToString()))
             s.Whitelist.Add(range.ToString());
@@ -479,22 +479,22 @@ public sealed class GuardEngine : BackgroundService
             // The allowed ranges are 1–1000 attempts, a window of 1–10080 minutes (7 days), and
             // 0–87600 block hours (10 years, where 0 means permanent).
             if (v.MaxAttempts is < 1 or > 1000)
-                throw new GuardException("InvalidMaxAttempts", info.DisplayName);
+                throw new GuardException(ErrorCodes.InvalidMaxAttempts, info.DisplayName);
             if (v.WindowMinutes is < 1 or > 7 * 24 * 60)
-                throw new GuardException("InvalidWindow", info.DisplayName);
+                throw new GuardException(ErrorCodes.InvalidWindow, info.DisplayName);
             if (v.BlockHours is < 0 or > 10 * 365 * 24)
-                throw new GuardException("InvalidBlockHours", info.DisplayName);
+                throw new GuardException(ErrorCodes.InvalidBlockHours, info.DisplayName);
 
             // The log path is kept only for protocols that read log files. Blank values become
             // null, and the path is validated after environment variables are expanded.
             v.LogPath = info.UsesLogFile && !string.IsNullOrWhiteSpace(v.LogPath) ? v.LogPath.Trim() : null;
             if (v.LogPath is { } customPath && !LogPaths.IsValid(Environment.ExpandEnvironmentVariables(customPath)))
-                throw new GuardException("InvalidLogPath", info.DisplayName, customPath);
+                throw new GuardException(ErrorCodes.InvalidLogPath, info.DisplayName, customPath);
         }
 
         var badRanges = s.Whitelist.Where(w => !IpRange.TryParse(w, out _)).ToList();
         if (badRanges.Count > 0)
-            throw new GuardException("InvalidWhitelist", string.Join(", ", badRanges));
+            throw new GuardException(ErrorCodes.InvalidWhitelist, string.Join(", ", badRanges));
 
         // Country codes are normalised, so " de " becomes "DE". Entries that are not two letters
         // are dropped silently instead of being rejected.
@@ -506,13 +506,13 @@ public sealed class GuardEngine : BackgroundService
         // Turning on GeoIP with no allowed countries would block every address that has a known
         // country, so it is refused.
         if (s.GeoIpEnabled && s.AllowedCountries.Count == 0)
-            throw new GuardException("GeoNoCountries");
+            throw new GuardException(ErrorCodes.GeoNoCountries);
 
         // Blank and duplicate URLs are removed before each remaining URL is checked.
         s.CloudUrls = s.CloudUrls.Select(u => u.Trim()).Where(u => u.Length > 0).Distinct().ToList();
         foreach (var u in s.CloudUrls)
             if (!CloudList.IsAllowedUrl(u))
-                throw new GuardException("InvalidUrl", u);
+                throw new GuardException(ErrorCodes.InvalidUrl, u);
     }
 
     private void ApplySettings(GuardSettings s, bool save)
@@ -547,7 +547,7 @@ public sealed class GuardEngine : BackgroundService
             {
                 _store.RemoveBlock(b.Ip);
                 RequestSync(b.Source);
-                Notify?.Invoke("Unblocked", b.Ip);
+                Notify?.Invoke(PipeTypes.Unblocked, b.Ip);
             }
         }
     }
