@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Threading;
-using System.Threading.Tasks;
 using LanreZa.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -19,8 +12,6 @@ namespace LanreZa.Service;
 public sealed class CloudUpdater(GuardEngine engine, LicenseService license, BlockStore store,
     HttpClient http, ILogger<CloudUpdater> log) : BackgroundService
 {
-    private const int MaxEntries = 200_000;
-    private const long MaxListBytes = 20L << 20;
     private readonly SemaphoreSlim _trigger = new(0);
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -45,7 +36,6 @@ public sealed class CloudUpdater(GuardEngine engine, LicenseService license, Blo
         // license cannot block.
         if (!cfg.CloudEnabled || cfg.CloudUrls.Count == 0 || !license.State.CanBlock)
             return;
-        HttpClient client = http;
         var ranges = new List<IpRange>();
         foreach (string url in cfg.CloudUrls)
         {
@@ -57,22 +47,21 @@ public sealed class CloudUpdater(GuardEngine engine, LicenseService license, Blo
             try
             {
                 using HttpResponseMessage resp =
-                    await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+                    await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
                 resp.EnsureSuccessStatusCode();
                 // A declared length over the cap is rejected early; ReadStringAsync still enforces
                 // the cap when no length is sent.
-                if (resp.Content.Headers.ContentLength > MaxListBytes)
-                    throw new InvalidDataException($"list larger than {MaxListBytes} bytes");
-                Stream body = await resp.Content.ReadAsStreamAsync(ct);
-                await using var _ = body;
-                string text = await StreamLimits.ReadStringAsync(body, MaxListBytes, ct);
+                if (resp.Content.Headers.ContentLength > CloudList.MaxBytes)
+                    throw new InvalidDataException($"list larger than {CloudList.MaxBytes} bytes");
+                await using Stream body = await resp.Content.ReadAsStreamAsync(ct);
+                string text = await StreamLimits.ReadStringAsync(body, CloudList.MaxBytes, ct);
                 // The 200,000 entry cap is shared across all URLs. For example, if the first list
                 // gives 150,000 entries, the second may add at most 50,000.
-                int room = MaxEntries - ranges.Count;
+                int room = CloudList.MaxEntries - ranges.Count;
                 if (room <= 0)
                 {
                     log.LogWarning("Cloud lists exceed {Max} entries; ignoring the rest from {Url}",
-                        MaxEntries, url);
+                        CloudList.MaxEntries, url);
                     continue;
                 }
                 ranges.AddRange(CloudList.Parse(text, engine.Whitelist, room));

@@ -32,7 +32,7 @@ public sealed class FirewallManager
     /// </summary>
     public void Sync(BlockSource source, IEnumerable<string> addresses, bool enabled)
     {
-        var plan = FirewallPlan.Build(source, addresses, 1000);
+        var plan = FirewallPlan.Build(source, addresses, FirewallPlan.ChunkSize);
         if (_options.Dev)
         {
             _log.LogInformation("[dev] Firewall sync {Source}: {Rules} rule(s) (not applied)", source, plan.Count);

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Net.Http;
 using LanreZa.Core;
 
 namespace LanreZa.Service;

@@ -24,7 +24,7 @@ public static class LegacyMigration
         // The existing database is the run-once guard: once migrated or freshly installed, this
         // check returns before any legacy path is touched again.
         if (File.Exists(AppPaths.DbPath) ||
-            !File.Exists(Path.Combine(AppPaths.LegacyDataDir, "rdpguard.db")))
+            !File.Exists(Path.Combine(AppPaths.LegacyDataDir, AppPaths.LegacyDbName)))
             return;
         // A legacy folder without a matching install record is not imported.
         if (!LegacyInstalled())
@@ -35,7 +35,7 @@ public static class LegacyMigration
             return;
         }
 
-        var legacyDb = Path.Combine(AppPaths.LegacyDataDir, "rdpguard.db");
+        var legacyDb = Path.Combine(AppPaths.LegacyDataDir, AppPaths.LegacyDbName);
         var legacyGeoip = Path.Combine(AppPaths.LegacyDataDir, "geoip");
         var files = new[] { legacyDb, legacyDb + "-wal", legacyDb + "-shm" }.Where(File.Exists)
             .Concat(Directory.Exists(legacyGeoip)
