@@ -23,7 +23,7 @@ public sealed class LogTail(string path, long offset = 0)
     public bool SkipToEnd()
     {
         // The length is taken once at skip time; bytes written later are read by the next Read.
-        using (var fsTmp = Open()) { if (fsTmp is null) return false; Offset = fsTmp.Length; }
+        using (var fs = Open()) { if (fs is null) return false; Offset = fs.Length; }
         _partial = []; _fileStart = Offset == 0;
         return true;
     }

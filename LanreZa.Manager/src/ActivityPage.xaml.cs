@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -96,7 +95,6 @@ public partial class ActivityPage : UserControl, IPage
         EmptyText.Text = !_shell.Pipe.Connected ? Loc.T("blocks.offline")
             : _failed ? Loc.T("activity.unsupported")
             : filter.Length > 0 ? Loc.F("blocks.emptySearch", filter)
-            : proto is not null ? Loc.T("activity.empty")
             : Loc.T("activity.empty");
         // The count is hidden while disconnected.
         CountText.Text = _shell.Pipe.Connected ? Loc.F("activity.count", rows.Count) : "";

@@ -126,10 +126,10 @@ public static class DataFolder
     {
         try
         {
-            FileSystemSecurity sections = item is DirectoryInfo dir
+            FileSystemSecurity security = item is DirectoryInfo dir
                 ? dir.GetAccessControl(AccessControlSections.Owner)
                 : ((FileInfo)item).GetAccessControl(AccessControlSections.Owner);
-            return sections.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
+            return security.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or IdentityNotMappedException)
         {

@@ -1,5 +1,3 @@
-using LanreZa.Core;
-
 namespace LanreZa.Core.Ipc;
 
 /// <summary>CheckUpdate результат. Current — текущая версия; Latest/CheckedUtc — могут быть не заполнены.</summary>
